@@ -7,7 +7,7 @@ namespace SynoRa
     // Angebot beim ersten Start: installieren, ohne Installation starten oder abbrechen.
     public class InstallForm : BrandForm
     {
-        private const int W = 440, Pad = 24;
+        private const int W = 520, Pad = 24;
         public bool RunWithoutInstall;
         private readonly TextBox customer;
         private readonly CheckBox desktop;

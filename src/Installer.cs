@@ -43,10 +43,10 @@ namespace SynoRa
         }
 
         // %ProgramFiles% gibt es unter Windows immer (unter Mono wird es gesetzt).
-        static string SpecialDir(string variable, string sub)
+        static string SpecialDir(string variable, params string[] sub)
         {
             string v = Environment.GetEnvironmentVariable(variable);
-            return string.IsNullOrEmpty(v) ? null : Path.Combine(v, sub);
+            return string.IsNullOrEmpty(v) ? null : Path.Combine(v, Path.Combine(sub));
         }
 
         public static string InstallDir { get { return SpecialDir("ProgramFiles", "SynoRa") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "SynoRa"); } }
@@ -58,8 +58,8 @@ namespace SynoRa
         }
 
         // Verknüpfungen im Startmenü und auf dem Desktop aller Benutzer.
-        static string StartMenuLink { get { return SpecialDir("ProgramData", @"Microsoft\Windows\Start Menu\Programs\" + AppName + ".url"); } }
-        static string DesktopLink { get { return SpecialDir("PUBLIC", @"Desktop\" + AppName + ".url"); } }
+        static string StartMenuLink { get { return SpecialDir("ProgramData", "Microsoft", "Windows", "Start Menu", "Programs", AppName + ".url"); } }
+        static string DesktopLink { get { return SpecialDir("PUBLIC", "Desktop", AppName + ".url"); } }
 
         static void WriteLink(string file, string exe)
         {
