@@ -114,8 +114,9 @@ namespace SynoRa.Tests
             }
         }
 
-        // Runs the action while a timer hands every open window to the handler, also inside modal
-        // loops; message boxes are recorded in Messages and closed.
+        // Runs the action while a timer hands every open window to the handler (after the tick, so
+        // that a message box it opens gets closed too), also inside modal loops; message boxes are
+        // recorded in Messages and closed.
         protected void Answering(Action action, Action<Form> handler)
         {
             var t = new System.Windows.Forms.Timer { Interval = 100 };
@@ -125,7 +126,7 @@ namespace SynoRa.Tests
                 {
                     FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (text != null) { Messages.Add((string)text.GetValue(f)); f.DialogResult = DialogResult.OK; }
-                    else if (handler != null) handler(f);
+                    else if (handler != null) f.BeginInvoke((MethodInvoker)delegate { if (!f.IsDisposed) handler(f); });
                 }
             };
             t.Start();
