@@ -29,9 +29,10 @@ namespace SynoRa
             }
         }
 
+        static Api() { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
+
         static HttpWebRequest Request(string url)
         {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var r = (HttpWebRequest)WebRequest.Create(url);
             r.Timeout = 20000;
             r.UserAgent = "SynoRa/" + Util.AppVersion;
