@@ -43,11 +43,10 @@ namespace SynoRa
             if (show) ShowMain();
 
             // Tarif und Meldung gleich im Hintergrund holen, danach alle 30 Minuten.
-            ThreadPool.QueueUserWorkItem(delegate { RefreshPlan(); });
-            RefreshNews();
+            RefreshAll();
             timer = new System.Windows.Forms.Timer();
             timer.Interval = 30 * 60 * 1000;
-            timer.Tick += delegate { ThreadPool.QueueUserWorkItem(delegate { RefreshPlan(); }); RefreshNews(); };
+            timer.Tick += delegate { RefreshAll(); };
             timer.Start();
         }
 
@@ -58,10 +57,14 @@ namespace SynoRa
             main.Activate();
         }
 
-        private static void RefreshPlan()
+        private void RefreshAll()
         {
-            try { if (Plan.Refresh()) Plan.RaiseChanged(); }
-            catch (Exception e) { Util.Log("Tarif nicht abgerufen: " + e.Message); }
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try { if (Plan.Refresh()) Plan.RaiseChanged(); }
+                catch (Exception e) { Util.Log("Tarif nicht abgerufen: " + e.Message); }
+            });
+            RefreshNews();
         }
 
         // Meldung vom Server holen, ohne den UI-Thread aufzuhalten.
