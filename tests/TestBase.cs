@@ -63,8 +63,10 @@ namespace SynoRa.Tests
         protected AppTest(Server server)
         {
             Server = server;
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\SynoRa", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\SynoRa", false);
+            // Mono's registry fails on a key that another thread (a refresh left from the last test) closes or deletes meanwhile.
+            for (int i = 0; ; i++)
+                try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\SynoRa", false); Registry.LocalMachine.DeleteSubKeyTree(@"Software\SynoRa", false); break; }
+                catch (Exception) when (i < 20) { Thread.Sleep(50); }
             foreach (string v in new[] { "ProgramFiles", "PUBLIC", "ProgramData" })
                 Environment.SetEnvironmentVariable(v, Path.Combine(Temp, v));
             Environment.SetEnvironmentVariable("SYNORA_SERVER", server.Base);
