@@ -283,11 +283,7 @@ class Handler(BaseHTTPRequestHandler):
         raise Refused("Unbekannte Anfrage.")
 
     def ticket_page(self, nr, key):
-        p = self.store.path("tickets", os.path.basename(nr) + ".json")
-        t = None
-        if nr and os.path.exists(p):
-            with open(p, encoding="utf-8") as f:
-                t = json.load(f)
+        t = self.store.load_own(os.path.join("tickets", os.path.basename(nr) + ".json"))
         if not t or not secrets.compare_digest(t["key"], key):
             return self.reply(404, "<h1>Ticket nicht gefunden</h1>".encode("utf-8"), "text/html; charset=utf-8")
         rows = [("Ticketnummer", t["nr"]), ("Eingegangen", t["date"]), ("Thema", TOPICS.get(t["topic"], t["topic"])),

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using Xunit;
 
@@ -16,11 +14,7 @@ namespace SynoRa.Tests
 
         static void NoServer()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Environment.SetEnvironmentVariable("SYNORA_SERVER", "http://127.0.0.1:" + port + "/support-app/");
+            Environment.SetEnvironmentVariable("SYNORA_SERVER", "http://127.0.0.1:" + Server.FreePort() + "/support-app/");
         }
 
         [Fact]

@@ -29,12 +29,19 @@ namespace SynoRa.Tests
             return d;
         }
 
-        public Server()
+        // A port that nothing listens on right now.
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
+            return port;
+        }
+
+        public Server()
+        {
+            int port = FreePort();
             var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Root(), "stubs", "server.py") + "\" " + port + " \"" + DataDir + "\"");
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
