@@ -36,10 +36,6 @@ namespace SynoRa
             list.DoubleClick += delegate { OpenSelected(); };
             Controls.Add(list);
 
-            if (list.Items.Count == 0)
-                AddLabel(this, "Von diesem PC wurden noch keine Tickets gesendet.", Theme.Font(9.5f), Theme.Muted, 24, 320, 300);
-            else list.Items[0].Selected = true;
-
             SecondaryButton close = new SecondaryButton("Schließen");
             Controls.Add(close);
             close.Location = new Point(536 - close.PreferredSize.Width, 326);
@@ -50,6 +46,10 @@ namespace SynoRa
             open.Location = new Point(close.Left - open.PreferredSize.Width - 10, 326);
             open.Enabled = list.Items.Count > 0;
             open.Click += delegate { OpenSelected(); };
+
+            if (list.Items.Count == 0)
+                AddLabel(this, "Von diesem PC wurden noch keine Tickets gesendet.", Theme.Font(9.5f), Theme.Muted, 24, 320, open.Left - 34);
+            else list.Items[0].Selected = true;
         }
 
         // Statusseite des Tickets auf dem Server.
