@@ -33,6 +33,8 @@ namespace SynoRa
         private LinkLabel statusRefresh;
 
         private readonly List<Control> statusRows = new List<Control>();
+        // Eine Schrift für alle Ampelpunkte, die Zeilen werden oft neu gebaut
+        private static readonly Font DotFont = new Font("Segoe UI Symbol", 13f);
         private bool statusLoading;
         /// <summary>
         /// Kept so the status card can be laid out again after it moves, without a new check.
@@ -542,7 +544,7 @@ namespace SynoRa
             BackgroundWorker bw = new BackgroundWorker();
             List<StatusItem> result = null;
             // Runs on a worker thread. If SysInfo.Status throws, result stays null and the
-            // completion handler shows an empty list.
+            // completion handler shows one row saying the check failed.
             bw.DoWork += delegate { result = SysInfo.Status(); };
             bw.RunWorkerCompleted += delegate
             {
@@ -550,7 +552,7 @@ namespace SynoRa
                 // stuck at true.
                 statusLoading = false;
                 if (IsDisposed) return;
-                ShowStatus(result ?? new List<StatusItem>());
+                ShowStatus(result ?? new List<StatusItem> { new StatusItem("PC-Status", -1, "Prüfung fehlgeschlagen") });
             };
             bw.RunWorkerAsync();
         }
@@ -580,7 +582,7 @@ namespace SynoRa
                 // more counts as a problem, including values above 2.
                 Color ampel = it.Level == 0 ? Theme.Green : (it.Level == 1 ? Theme.Amber : (it.Level == 2 ? Theme.Red : Color.Silver));
                 Label dot = new Label();
-                dot.Text = "●"; dot.ForeColor = ampel; dot.Font = new Font("Segoe UI Symbol", 13f);
+                dot.Text = "●"; dot.ForeColor = ampel; dot.Font = DotFont;
                 dot.AutoSize = true; dot.BackColor = Color.Transparent;
                 dot.Location = new Point(14, yy - 4);
                 statusCard.Controls.Add(dot);

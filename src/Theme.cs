@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -19,8 +20,18 @@ namespace SynoRa
         public static readonly Color Gold = Color.FromArgb(201, 162, 74);
         public static readonly Color GoldLight = Color.FromArgb(236, 211, 150);
 
-        public static Font Font(float size) { return new Font("Segoe UI", size); }
-        public static Font Bold(float size) { return new Font("Segoe UI", size, FontStyle.Bold); }
+        public static Font Font(float size) { return Cached(size, FontStyle.Regular); }
+        public static Font Bold(float size) { return Cached(size, FontStyle.Bold); }
+
+        // Jede Schrift nur einmal anlegen, Fenster bauen ihre Zeilen oft neu
+        private static readonly Dictionary<string, Font> fonts = new Dictionary<string, Font>();
+        private static Font Cached(float size, FontStyle style)
+        {
+            string key = size + "/" + style;
+            Font f;
+            if (!fonts.TryGetValue(key, out f)) fonts[key] = f = new Font("Segoe UI", size, style);
+            return f;
+        }
     }
 
     // Grundform aller Fenster: weiß, feste Größe, ohne Maximieren.

@@ -157,13 +157,17 @@ namespace SynoRa {
             prioNormal.Text = "Normal";
             prioNormal.AutoSize = true;
             prioNormal.Checked = true;
-            prioNormal.Location = new Point(304, y + 20);
+            prioNormal.Location = new Point(0, 0);
             prioUrgent = new RadioButton();
             prioUrgent.Text = "Dringend";
             prioUrgent.AutoSize = true;
-            prioUrgent.Location = new Point(390, y + 20);
-            body.Controls.Add(prioNormal);
-            body.Controls.Add(prioUrgent);
+            prioUrgent.Location = new Point(86, 0);
+            // Eigene Gruppe, sonst nimmt "Dringend" die Auswahl "Privatperson" weg
+            Panel prioBox = new Panel();
+            prioBox.SetBounds(304, y + 20, Col, 26);
+            prioBox.Controls.Add(prioNormal);
+            prioBox.Controls.Add(prioUrgent);
+            body.Controls.Add(prioBox);
             y += 56;
 
             msg = Field("Beschreibung Ihres Anliegens *", Pad, W - Pad, true);
@@ -322,11 +326,14 @@ namespace SynoRa {
                         "Calvenia IT Service - Support", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
+                // Only the first load fills the form. A reload after an expired token keeps what the
+                // user has entered.
+                bool first = info == null;
                 info = outv;
                 // This server token is sent back with the ticket. LoadInfo is run again to replace
                 // it once the server reports it as expired.
                 token = Api.Str(outv, "t");
-                FillFromInfo();
+                if (first) FillFromInfo();
                 status.Text = "* Pflichtfelder";
                 // Sending stays disabled until the info and token have arrived. After a load error
                 // the button never turns on.
@@ -571,8 +578,8 @@ namespace SynoRa {
                 if (IsDisposed) return;
                 if (err != null) {
                     // Re-enables sending after a failure so the user can retry with the entered
-                    // data.
-                    send.Enabled = true;
+                    // data. After an expired token LoadInfo turns it on once the new token is here.
+                    send.Enabled = !err.Message.Contains("abgelaufen");
                     status.Text = "Senden fehlgeschlagen.";
                     status.ForeColor = Theme.Red;
                     MessageBox.Show(this, err.Message, "Ticket nicht gesendet",

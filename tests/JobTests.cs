@@ -150,6 +150,7 @@ namespace SynoRa.Tests
             Field<TextBox>(f, "name").Text = "Erika Musterfrau";
             Field<TextBox>(f, "msg").AppendText("Montag vormittag");
             foreach (string c in new[] { "wv1", "wv2", "consent" }) Field<CheckBox>(f, c).Checked = true;
+            Field<RadioButton>(f, "prioUrgent").PerformClick();
             using (var bmp = new Bitmap(64, 48)) Call(f, "SetShot", bmp);
 
             // Ohne E-Mail erklärt das Formular, was fehlt, und sendet nichts.
@@ -165,6 +166,8 @@ namespace SynoRa.Tests
             Assert.Equal("PC-Wartung und Pflege", t.Topic);
             string stored = File.ReadAllText(Path.Combine(Server.DataDir, "tickets", t.Nr + ".json"));
             Assert.Contains("Montag vormittag", stored);
+            Assert.Contains("\"prio\": \"dringend\"", stored);
+            Assert.Contains("\"kind\": \"privat\"", stored);
             Assert.Contains("PC-Name:", stored);
             Assert.True(File.Exists(Path.Combine(Server.DataDir, "tickets", t.Nr + ".jpg")));
         }

@@ -126,6 +126,7 @@ namespace SynoRa.Tests
             Field<TextBox>(f, "name").Text = "Erika Musterfrau";
             Field<TextBox>(f, "email").Text = "erika@example.org";
             Field<TextBox>(f, "msg").Text = "Der Drucker druckt nur leere Seiten.";
+            Field<ComboBox>(f, "topic").SelectedIndex = 3;
             foreach (string c in new[] { "wv1", "wv2", "consent" }) Field<CheckBox>(f, c).Checked = true;
             typeof(TicketForm).GetField("token", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, "alt");
             Answering(delegate
@@ -135,6 +136,9 @@ namespace SynoRa.Tests
             }, null);
             Assert.Contains("abgelaufen", Messages[0]);
             Assert.Empty(TicketStore.All());
+            // Der neue Token lässt die Eingaben stehen.
+            Assert.Equal("Erika Musterfrau", Field<TextBox>(f, "name").Text);
+            Assert.Equal(3, Field<ComboBox>(f, "topic").SelectedIndex);
             f.Close();
         }
 
