@@ -577,16 +577,17 @@ namespace SynoRa {
                 Cursor = Cursors.Default;
                 if (IsDisposed) return;
                 if (err != null) {
+                    // This relies on the server's error text containing "abgelaufen". Any other
+                    // wording will not refresh the token.
+                    bool expired = err.Message.Contains("abgelaufen");
                     // Re-enables sending after a failure so the user can retry with the entered
                     // data. After an expired token LoadInfo turns it on once the new token is here.
-                    send.Enabled = !err.Message.Contains("abgelaufen");
+                    send.Enabled = !expired;
                     status.Text = "Senden fehlgeschlagen.";
                     status.ForeColor = Theme.Red;
                     MessageBox.Show(this, err.Message, "Ticket nicht gesendet",
                                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    // This relies on the server's error text containing "abgelaufen". Any other
-                    // wording will not refresh the token.
-                    if (err.Message.Contains("abgelaufen")) LoadInfo(); // neuer Server-Token
+                    if (expired) LoadInfo(); // neuer Server-Token
                     return;
                 }
                 // Daten merken
